@@ -1,0 +1,26 @@
+using System.Management;
+using Core.Mes.Setting;
+using Core.Mes.DBManager;
+namespace Core.Mes.ServerFrameWork
+{
+    public delegate void InvokeCallback(string msg);
+    public enum RemoteServerStatus
+    {
+        Normal=1,
+        Unable,
+        PauseServer,
+        ControlByOthers
+    }
+    public enum ServiceObjectStatus
+    {
+        /// <summary>
+        /// Starts at 11, so codes 11-15 never overlap RemoteServerStatus codes 1-4; default zero
+        /// matches neither.
+        /// </summary>
+        Normal=11,
+        Unable,
+        PauseService,
+        UnMatch,
+        ServiceLost
+    }
+}
