@@ -98,7 +98,7 @@ namespace Core.Mes.ServerFrameWork
                     try
                     {
                         // 立即释放
-                        ((IComponent)BusyObjectHT[0]).Dispose();
+                        ((IComponent)BusyObjectHT[i]).Dispose();
                     }
                     catch
                     {
@@ -250,6 +250,7 @@ namespace Core.Mes.ServerFrameWork
             IComponent obj = (IComponent)_result.obj;
             obj.CallingMethodStartTime = DateTime.Now;
             obj.CallingClass = onlineType.FullName;
+            obj.CallingMethod = methodName;
 
             MethodInfo nonGeneric = onlineType.GetMethod(methodName);
 
@@ -273,7 +274,7 @@ namespace Core.Mes.ServerFrameWork
                     }
                     else
                     {
-                        res = new ReturnObject(null, e.Message);
+                        res = new ReturnObject(null, (e.InnerException ?? e).Message);
                     }
                 }
             }

@@ -1,6 +1,4 @@
 using System.Management;
-using Core.Mes.Setting;
-using Core.Mes.DBManager;
 namespace Core.Mes.ServerFrameWork
 {
     public delegate void InvokeCallback(string msg);

@@ -25,10 +25,8 @@ namespace Core.Mes.ServerFrameWork
         {
             Process p = Process.GetCurrentProcess();       //返回与本元素进程关联的进程组件。
 
-            PerformanceCounter ramCounter = new PerformanceCounter("Process", "Working Set", p.ProcessName);
-
             // Working Set is reported in bytes, so 268435456 becomes 256 MB.
-            MemUsedMB = ramCounter.NextValue() / (1024f * 1024f);
+            MemUsedMB = p.WorkingSet64 / (1024f * 1024f);
 
             curTime = DateTime.Now;
 

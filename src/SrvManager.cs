@@ -172,6 +172,7 @@ namespace Core.Mes.ServerFrameWork
                 try
                 {
                     CreateMemSnap();
+                    WriteSrvData(_srvClassManager);
                 }
                 catch (Exception e)
                 {
@@ -196,8 +197,8 @@ namespace Core.Mes.ServerFrameWork
                 PrevSnapTime = DateTime.Now;
 
                 Process proc = Process.GetCurrentProcess();
-                // Working set in MB, read by process name.
-                double rootMem = (float)(new PerformanceCounter("Process", "Working Set", proc.ProcessName).NextValue() / 1024.0f / 1024.0f);
+                // Working set in MB, read from the process itself.
+                double rootMem = (float)(proc.WorkingSet64 / 1024.0f / 1024.0f);
                 double subMem = 0;
                 Hashtable memCount = new Hashtable();
 
@@ -440,12 +441,13 @@ namespace Core.Mes.ServerFrameWork
         public delegate void ShowExtSrvEvent();
         ManualResetEvent _RunningEvent = new ManualResetEvent(false);
         /// <summary>
-        /// Never returns; fires the callback every 5 seconds on the calling thread.
+        /// Never returns; while resumed, fires the callback every 5 seconds on the calling thread.
         /// </summary>
         public void ShowExtServer(ShowExtSrvEvent sese)
         {
             while (true)
             {
+                _RunningEvent.WaitOne();
                 if (sese != null)
                 {
                     sese.Invoke();
