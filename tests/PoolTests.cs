@@ -15,7 +15,7 @@ namespace Core.Mes.ServerFrameWork.Tests
         }
 
         [Fact]
-        public void PoolPreloadsLendsWaitsAndReturns()
+        public async Task PoolPreloadsLendsWaitsAndReturns()
         {
             Hashtable orders = OrdersMap(Backend.Pool);
             ArrayList free = (ArrayList)orders[0], busy = (ArrayList)orders[1];
@@ -27,7 +27,7 @@ namespace Core.Mes.ServerFrameWork.Tests
             object[] lent = busy.ToArray();
             ReturnObject refused = Backend.Call("Hold");
             Orders.Gate.Set();
-            Task.WaitAll(holders);
+            await Task.WhenAll(holders);
 
             Assert.Equal(4, lent.Length);
             Assert.Equal(10001, refused.ErrCode);

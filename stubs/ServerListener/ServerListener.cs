@@ -15,7 +15,7 @@ namespace Core.Mes.ServerListener
         public ReturnObject SyncFiles(ArrayList fileNames, ArrayList contents, ArrayList md5Keys, ArrayList sha256Keys)
         {
             for (int i = 0; i < fileNames.Count; i++)
-                File.WriteAllBytes(Path.GetFileName((string)fileNames[i]), (byte[])contents[i] ?? new byte[0]);
+                File.WriteAllBytes((string)fileNames[i], (byte[])contents[i] ?? new byte[0]);
             return new ReturnObject(null, 0, "");
         }
     }
