@@ -6,7 +6,6 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using Core.Mes.Common;
-using Core.Mes.IBaseInterface;
 
 namespace Core.Mes.ServerFrameWork.Tests
 {
