@@ -49,7 +49,6 @@ namespace Core.Mes.ServerFrameWork.Tests
             server.SetChangeEvent(delegate { changed.Set(); });
             server.CheckHeartBeat();
             WaitFor(() => changed.WaitOne(0) || server.Valid != RemoteServerStatus.Normal);
-            Thread.Sleep(100);
             return server.Valid + (changed.WaitOne(0) ? " after change" : "");
         }
 
