@@ -61,12 +61,16 @@ namespace Core.Mes.Server
                 string name = Path.GetFileNameWithoutExtension(path);
                 IServerPool pool = new IServerPool();
                 pool.ServerName = name;
-                pool.AssemblyName = AssemblyName.GetAssemblyName(path).FullName;
                 pool.DBManagerList = Dispatcher.htDBManager;
                 pool.HTServiceKeys = HTServiceKeys;
                 pool.HtExtServer = HtExtServer;
                 pool.ServerConfig = conf;
-                pool.LoadAllClass(path, "MesDB");
+                if (!pool.LoadAllClass(path, "MesDB"))
+                {
+                    Console.WriteLine("{0} was not loaded", path);
+                    continue;
+                }
+                pool.AssemblyName = AssemblyName.GetAssemblyName(path).FullName;
 
                 ServiceObject service = new ServiceObject();
                 service.ServerName = name;

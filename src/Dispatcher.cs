@@ -238,7 +238,6 @@ namespace Core.Mes.ServerFrameWork
                 #region 共用服务请求转发
                 if (serverName.ToUpper() != "SERVERCOMMON" && messageEx.RedirectLimit > 0)
                 {
-                    string url = "";
                     double amp = 0;
                     ArrayList keyList = new ArrayList();
                     ArrayList valueList = new ArrayList();
@@ -262,8 +261,6 @@ namespace Core.Mes.ServerFrameWork
                         ServiceObject svcObj = (ServiceObject)remoteServer.HTServices[serverName];
                         if (svcObj.Valid != ServiceObjectStatus.Normal || !svcObj.Enable)
                             continue;
-                        //获取转发URL
-                        url = svcObj.URL;
 
                         amp += remoteServer.PriorityFactor;
                         keyList.Add(key);
@@ -284,14 +281,15 @@ namespace Core.Mes.ServerFrameWork
                     if (number != 0)
                     {
                         SimpleReturnObject ro = new SimpleReturnObject();
+                        RemotingServer remoteServer = (RemotingServer)Pool.HtExtServer[keyList[number]];
                         if (messageEx.InnerServerRedirect)
                         {
-                            RemotingServer remoteServer = (RemotingServer)Pool.HtExtServer[keyList[number]];
                             rtn = remoteServer.ExecuteMethod(messageEx, out ro);
                         }
                         else
                         {
-                            rtn.ReDirectURL = url;
+                            //获取转发URL
+                            rtn.ReDirectURL = ((ServiceObject)remoteServer.HTServices[serverName]).URL;
                         }
                         return rtn;
                     }

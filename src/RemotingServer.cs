@@ -161,6 +161,7 @@ namespace Core.Mes.ServerFrameWork
                     {
                         if (rtnObj.RealObject.ToString() == MyServiceName)
                         {
+                            this.Valid = RemoteServerStatus.Normal;
                             if (!(Last_Status && Last_UpdateTime.AddSeconds(30).CompareTo(DateTime.Now) > 0))
                             {
                                 LoadExternServices();
@@ -172,7 +173,6 @@ namespace Core.Mes.ServerFrameWork
                                     this.ServiceStatusChanged();
                                 }
                             }
-                            this.Valid = RemoteServerStatus.Normal;
                             Last_Status = true;
                         }
                         else
@@ -182,6 +182,7 @@ namespace Core.Mes.ServerFrameWork
                     }
                     else
                     {
+                        this.Valid = RemoteServerStatus.Unable;
                         if (Last_Status)
                         {
                             //引发事件
@@ -190,12 +191,12 @@ namespace Core.Mes.ServerFrameWork
                                 this.ServiceStatusChanged();
                             }
                         }
-                        this.Valid = RemoteServerStatus.Unable;
                         Last_Status = false;
                     }
                 }
                 catch
                 {
+                    this.Valid = RemoteServerStatus.Unable;
                     if (Last_Status)
                     {
                         //引发事件
@@ -204,7 +205,6 @@ namespace Core.Mes.ServerFrameWork
                             this.ServiceStatusChanged();
                         }
                     }
-                    this.Valid = RemoteServerStatus.Unable;
                     Last_Status = false;
                 }
 

@@ -557,11 +557,12 @@ namespace Core.Mes.ServerFrameWork
             try
             {
                 string strValue = ReadConfigure(ItemName);
-                if (!string.IsNullOrEmpty(strValue) && int.TryParse(strValue, out iValue))
+                int parsed;
+                if (!string.IsNullOrEmpty(strValue) && int.TryParse(strValue, out parsed))
                 {
                     // Values below the default are raised to it. Example: MethodTime "10" becomes
                     // 30, and "45" stays 45.
-                    iValue = iValue < default_value ? default_value : iValue;
+                    iValue = parsed < default_value ? default_value : parsed;
                 }
                 return iValue;
             }
@@ -575,10 +576,11 @@ namespace Core.Mes.ServerFrameWork
             try
             {
                 string strValue = ReadConfigure(ItemName);
-                if (!string.IsNullOrEmpty(strValue) && double.TryParse(strValue, out iValue))
+                double parsed;
+                if (!string.IsNullOrEmpty(strValue) && double.TryParse(strValue, out parsed))
                 {
                     // Same floor rule as the int overload: PriorityFactor "0.5" becomes 1.0.
-                    iValue = iValue < default_value ? default_value : iValue;
+                    iValue = parsed < default_value ? default_value : parsed;
                 }
                 return iValue;
             }

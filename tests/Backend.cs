@@ -47,7 +47,7 @@ namespace Core.Mes.ServerFrameWork.Tests
 
     /// <summary>
     /// One back end for the whole run, started as the program starts it: this DLL and the two
-    /// stand-in services published on 127.0.0.1 at a free port.
+    /// stand-in services published on 127.0.0.1 at a free port, past a DLL that isn't there.
     /// </summary>
     public static class Backend
     {
@@ -63,7 +63,7 @@ namespace Core.Mes.ServerFrameWork.Tests
             free.Stop();
             Conf.MainServerIP = "127.0.0.1";
             Conf.PriorityFactor = 2.5;
-            Program.Publish(Conf, new[] { Dll, "ServerCommon.dll", "ServerListener.dll" });
+            Program.Publish(Conf, new[] { Dll, "Missing.dll", "ServerCommon.dll", "ServerListener.dll" });
             Url = "tcp://127.0.0.1:" + Conf.ServerPort;
         }
 

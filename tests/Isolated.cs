@@ -35,7 +35,8 @@ namespace Core.Mes.ServerFrameWork.Tests
 
         /// <summary>
         /// The heartbeat of a server whose own URL is ownUrl against the back end's ServerCommon:
-        /// the status it reaches, and whether the change event fired.
+        /// the status it reaches, then, once Normal, after the ServerCommon it held is lost; and
+        /// the status the change event saw each time it fired.
         /// </summary>
         public string Heartbeat(string backendUrl, string ownUrl)
         {
@@ -45,11 +46,16 @@ namespace Core.Mes.ServerFrameWork.Tests
             keys["ServerCommon"] = new ServiceObject { URL = ownUrl };
             RemotingServer server = new RemotingServer(backendUrl, keys);
             server.InitServiceUrlList("ServerCommon", backendUrl + "/ServerCommon");
-            ManualResetEvent changed = new ManualResetEvent(false);
-            server.SetChangeEvent(delegate { changed.Set(); });
+            ArrayList seen = ArrayList.Synchronized(new ArrayList());
+            server.SetChangeEvent(delegate { seen.Add(server.Valid); });
             server.CheckHeartBeat();
-            WaitFor(() => changed.WaitOne(0) || server.Valid != RemoteServerStatus.Normal);
-            return server.Valid + (changed.WaitOne(0) ? " after change" : "");
+            WaitFor(() => seen.Count > 0 || server.Valid != RemoteServerStatus.Normal);
+            if (seen.Count > 0)
+            {
+                server.DeleteServiceInfo("ServerCommon");
+                WaitFor(() => seen.Count > 1);
+            }
+            return server.Valid + ", seen: " + string.Join(" ", seen.ToArray());
         }
 
         /// <summary>

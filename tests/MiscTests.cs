@@ -16,6 +16,8 @@ namespace Core.Mes.ServerFrameWork.Tests
             file.AppSettings.Settings.Add("Debug", "TRUE");
             file.AppSettings.Settings.Add("MethodTime", "10");
             file.AppSettings.Settings.Add("CompressThreshold", "500");
+            file.AppSettings.Settings.Add("MemoryMaxSize", "abc");
+            file.AppSettings.Settings.Add("PriorityFactor", "abc");
             file.Save();
             ServerConfigure conf;
             try { conf = new ServerConfigure(); }
@@ -25,6 +27,8 @@ namespace Core.Mes.ServerFrameWork.Tests
             Assert.Equal("true", conf.Debug);
             Assert.Equal(30, conf.MethodTime);
             Assert.Equal(500, conf.CompressThreshold);
+            Assert.Equal(1000, conf.MemoryMaxSize);
+            Assert.Equal(1.0, conf.PriorityFactor);
 
             List<string> changes = new List<string>();
             conf.OnMasterServerChanged = changes.Add;

@@ -37,11 +37,11 @@ namespace Core.Mes.ServerFrameWork.Tests
         }
 
         [Fact]
-        public void HeartbeatGivesControlToTheFirstCaller()
+        public void HeartbeatGivesControlToTheFirstCallerAndReportsItsLoss()
         {
             string url = Backend.Url;
-            Assert.Equal("Normal after change", Isolated.Run(d => d.Heartbeat(url, "tcp://first")));
-            Assert.Equal("ControlByOthers", Isolated.Run(d => d.Heartbeat(url, "tcp://second")));
+            Assert.Equal("Unable, seen: Normal Unable", Isolated.Run(d => d.Heartbeat(url, "tcp://first")));
+            Assert.Equal("ControlByOthers, seen: ", Isolated.Run(d => d.Heartbeat(url, "tcp://second")));
         }
 
         [Fact]
@@ -87,7 +87,17 @@ namespace Core.Mes.ServerFrameWork.Tests
             Dispatcher dispatcher = new Dispatcher(empty, conf, null);
 
             Assert.Equal("relayed", dispatcher.MethodHandlerEx(Message("Tests", 1, true), new ValidateInfo()).RealObject);
-            Assert.Equal(Backend.Url + "/Tests", dispatcher.MethodHandlerEx(Message("Tests", 1, false), new ValidateInfo()).ReDirectURL);
+            Backend.Conf.PriorityFactor = 0;
+            RemotingServer idle = Connect(Backend.Pool.HTServiceKeys);
+            idle.LoadExternServices();
+            Backend.Conf.PriorityFactor = 2.5;
+            idle.CreateServiceInfo("Tests", Backend.Url + "/Idle", "", "");
+            // Whichever of the two the Hashtable gives last, the redirect names the one chosen.
+            foreach (string[] keys in new[] { new[] { "a", "b" }, new[] { "b", "a" } })
+            {
+                empty.HtExtServer = new Hashtable { { keys[0], remote }, { keys[1], idle } };
+                Assert.Equal(Backend.Url + "/Tests", dispatcher.MethodHandlerEx(Message("Tests", 1, false), new ValidateInfo()).ReDirectURL);
+            }
             Assert.Equal("未找到请求的服务！[2]", dispatcher.MethodHandlerEx(Message("ServerCommon", 1, true), new ValidateInfo()).ErrMessage);
         }
     }

@@ -15,6 +15,7 @@ namespace Core.Mes.ServerFrameWork.Tests
             ReturnObject answer = Backend.Call("Echo", "hello");
             Assert.Equal(0, answer.ErrCode);
             Assert.Equal("hello", answer.RealObject);
+            Assert.False(Dispatcher._htServers.ContainsKey("Missing"));
         }
 
         [Fact]
