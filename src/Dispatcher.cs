@@ -39,9 +39,9 @@ namespace Core.Mes.ServerFrameWork
 
         public Dispatcher(IServerPool pool, ServerConfigure _conf, ArrayList _objs)
         {
-            Pool = pool;
             _servConf = _conf;
             _objects = _objs;
+            Pool = pool;
         }
 
         public IServerPool Pool
@@ -81,7 +81,9 @@ namespace Core.Mes.ServerFrameWork
         /// </summary>
         public void MemoryDispose()
         {
-            Int64 workingSetNum = Process.GetCurrentProcess().WorkingSet64;
+            Int64 workingSetNum;
+            using (Process proc = Process.GetCurrentProcess())
+                workingSetNum = proc.WorkingSet64;
             int intWorkingSetNum = (int)(workingSetNum / (1024 * 1024));
             if (intWorkingSetNum > _servConf.MemoryMaxSize)
             {

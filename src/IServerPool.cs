@@ -220,7 +220,7 @@ namespace Core.Mes.ServerFrameWork
             get { return _assemblyName; }
             set { _assemblyName = value; }
         }
-        public ReturnObject HandleMethod(string className, string methodName, object[] args)
+        public ReturnObject HandleMethod(string className, string methodName, object[] args, ArrayList _objs = null)
         {
             Result _result = searchObject(className, methodName);
 
@@ -251,8 +251,19 @@ namespace Core.Mes.ServerFrameWork
             obj.CallingMethodStartTime = DateTime.Now;
             obj.CallingClass = onlineType.FullName;
             obj.CallingMethod = methodName;
+            obj.OwnObjects = _objs ?? _objects;
 
-            MethodInfo nonGeneric = onlineType.GetMethod(methodName);
+            MethodInfo nonGeneric = null;
+            try
+            {
+                nonGeneric = onlineType.GetMethod(methodName);
+            }
+            catch
+            {
+                // 方法名不唯一时也把对象返还给对象池
+                realeasObject(className, obj);
+                throw;
+            }
 
             object res;
 
@@ -285,7 +296,7 @@ namespace Core.Mes.ServerFrameWork
 
 
             // 如果没有按照返回类型返回结果则返回错误！
-            if (res.GetType().Equals(typeof(ReturnObject)))
+            if (res != null && res.GetType().Equals(typeof(ReturnObject)))
                 return (ReturnObject)res;
             else
                 return new ReturnObject(res, 10005, "未按指定的类型定义返回值！");
@@ -299,8 +310,7 @@ namespace Core.Mes.ServerFrameWork
         /// <returns></returns>
         public ReturnObject HandleMethodEx(string className, string methodName, object[] args, ArrayList _objs)
         {
-            this._objects = _objs;
-            return this.HandleMethod(className, methodName, args);
+            return this.HandleMethod(className, methodName, args, _objs);
         }
         private IComponent RequestServerResource(string className, string methodName)
         {
@@ -379,8 +389,8 @@ namespace Core.Mes.ServerFrameWork
                     return new Result(err, msg, component); // 返回数据 
                 }
 
-                //方法执行前内存预警
-                IComponent obj = RequestServerResource(className, methodName);
+                //方法执行前内存预警，已请求的对象达到最大限制时不再新建
+                IComponent obj = busy.Count < Convert.ToInt16(clsType[2]) ? RequestServerResource(className, methodName) : null;
                 if (obj != null)
                 {
                     obj.DBManagerList = this.DBManagerList;
@@ -476,29 +486,27 @@ namespace Core.Mes.ServerFrameWork
             _SHA256key = "";
             if (!File.Exists(filename)) return; // 如果文件不存在则退出
 
-            System.IO.FileStream fstream;
-            fstream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-            System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
-            byte[] result = md5.ComputeHash(fstream);
-            fstream.Seek(0, SeekOrigin.Begin);
+            byte[] result, buffer;
+            using (System.IO.FileStream fstream = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+            {
+                System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
+                result = md5.ComputeHash(fstream);
+                fstream.Seek(0, SeekOrigin.Begin);
 
-            byte[] buffer = System.Security.Cryptography.SHA256.Create().ComputeHash(fstream);
-            fstream.Close();
+                buffer = System.Security.Cryptography.SHA256.Create().ComputeHash(fstream);
+            }
 
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             for (int i = 0; i < result.Length; i++)
                 sb.Append(result[i].ToString("x2"));
-            MD5key = sb.ToString();
+            MD5key = _MD5key = sb.ToString();
 
             var builder = new System.Text.StringBuilder();
             for (var i = 0; i < buffer.Length; i++)
             {
                 builder.Append(buffer[i].ToString("X2"));
             }
-            SHA256key = builder.ToString();
-
-            _MD5key = MD5_KEY;
-            _SHA256key = SHA256_KEY;
+            SHA256key = _SHA256key = builder.ToString();
         }
 
         private string MD5key = "";

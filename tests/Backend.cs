@@ -27,6 +27,9 @@ namespace Core.Mes.ServerFrameWork.Tests
         public ReturnObject Echo(string text) { return new ReturnObject(text, 0, ""); }
         public string Plain() { return "plain"; }
         public ReturnObject Fail() { throw new InvalidOperationException("order failed"); }
+        public ReturnObject Objects() { return new ReturnObject(OwnObjects, 0, ""); }
+        public ReturnObject Overloaded(string text) { return Echo(text); }
+        public ReturnObject Overloaded(int number) { return Echo(number.ToString()); }
 
         public ReturnObject Hold()
         {

@@ -25,7 +25,10 @@ namespace Core.Mes.ServerFrameWork.Tests
             Task[] holders = Enumerable.Range(0, 4).Select(i => Task.Run(() => Backend.Call("Hold"))).ToArray();
             for (int i = 0; i < 100 && busy.Count < 4; i++) Thread.Sleep(50);
             object[] lent = busy.ToArray();
-            ReturnObject refused = Backend.Call("Hold");
+            // With the memory preflight on, a full pool still makes the caller wait.
+            Backend.Pool.srvDaemon = new SrvDaemon(null);
+            ReturnObject refused = Backend.Call("Echo", "x");
+            Backend.Pool.srvDaemon = null;
             Orders.Gate.Set();
             await Task.WhenAll(holders);
 

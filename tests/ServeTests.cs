@@ -16,6 +16,13 @@ namespace Core.Mes.ServerFrameWork.Tests
             Assert.Equal(0, answer.ErrCode);
             Assert.Equal("hello", answer.RealObject);
             Assert.False(Dispatcher._htServers.ContainsKey("Missing"));
+
+            // A Dispatcher's own object list reaches the pooled component that serves its call.
+            ArrayList own = new ArrayList();
+            IServerPool pool = new IServerPool();
+            pool.LoadAllClass(Backend.Dll, "MesDB");
+            CallingMessage message = new CallingMessage { ServerName = "Tests", ClassName = typeof(Orders).FullName, MethodName = "Objects" };
+            Assert.Same(own, new Dispatcher(pool, Backend.Conf, own).MethodHandler(message, new ValidateInfo()).RealObject);
         }
 
         [Fact]
@@ -30,6 +37,10 @@ namespace Core.Mes.ServerFrameWork.Tests
             ReturnObject failed = Backend.Call("Fail");
             Assert.NotEqual(0, failed.ErrCode);
             Assert.Equal("order failed", failed.ErrMessage);
+
+            // An overloaded method name fails, and its component still goes back to the pool.
+            Assert.NotEqual(0, Backend.Call("Overloaded", "x").ErrCode);
+            Assert.Empty((ArrayList)((Hashtable)Backend.Pool.HtComponent[typeof(Orders).FullName])[1]);
 
             IServerPool withoutDb = new IServerPool();
             withoutDb.LoadAllClass(Backend.Dll, "MesDB");
