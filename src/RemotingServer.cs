@@ -33,8 +33,8 @@ namespace Core.Mes.ServerFrameWork
 
         public bool Enable = true;
 
-        static bool Last_Status = false;
-        static DateTime Last_UpdateTime = DateTime.Now;
+        bool Last_Status = false;
+        DateTime Last_UpdateTime = DateTime.Now;
 
         public RemoteServerStatus Valid = RemoteServerStatus.Normal;
 
@@ -145,6 +145,7 @@ namespace Core.Mes.ServerFrameWork
         public void CheckHeartBeat()
         {
             System.Threading.Thread heartBeatThread = new System.Threading.Thread(new System.Threading.ThreadStart(ListenHeartBeat));
+            heartBeatThread.IsBackground = true;
             heartBeatThread.Start();
         }
 
@@ -325,7 +326,7 @@ namespace Core.Mes.ServerFrameWork
                     ArrayList arlTmp = new ArrayList();
                     foreach (string key in _htServiceUrlList.Keys)
                     {
-                        DataRow[] drs = ds.Tables[0].Select(string.Format("servername = '{0}'", key.Replace("'", "''")));
+                        DataRow[] drs = ds.Tables["ServiceList"].Select(string.Format("servername = '{0}'", key.Replace("'", "''")));
                         if (drs == null || drs.GetLength(0) == 0)
                         {
                             arlTmp.Add(key);

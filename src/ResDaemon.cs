@@ -55,6 +55,7 @@ namespace Core.Mes.ServerFrameWork
                 prevCpuTime = now;
                 prevTime = curTime;
             }
+            p.Dispose();
         }
 
         /// <summary>
@@ -73,10 +74,10 @@ namespace Core.Mes.ServerFrameWork
         #region 资源记录守护进程
         public void StartDaemon()
         {
-            // The loop in DaemonResFunc never returns, so this thread runs for the life of the
-            // process.
+            // A background thread, so it never keeps the process alive; its loop ends at Dispose.
             Thread th = new Thread(DaemonResFunc);
             th.Name = "资源监控实时存档";
+            th.IsBackground = true;
             th.Start();
         }
         FileStream daemon_fs = null;
@@ -98,7 +99,7 @@ namespace Core.Mes.ServerFrameWork
             // access.
             daemon_fs = new System.IO.FileStream(finame, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.Read);
 
-            while (true)
+            while (!disposed)
             {
                 WriteResData(filePath, daemon_fs);
                 System.Threading.Thread.Sleep(1000);

@@ -105,11 +105,11 @@ namespace Core.Mes.ServerFrameWork
             foreach (string mesSrvName in HtAssemblyServer.Keys)
             {
                 IServerPool p_server = (IServerPool)HtAssemblyServer[mesSrvName];
+                // Each pool gets a reference back to this daemon.
+                p_server.srvDaemon = this;
                 foreach (string m_clsName in p_server.HtComponent.Keys)
                 {
                     GetSrvClsInfo(mesSrvName, m_clsName, "");
-                    // Each pool gets a reference back to this daemon.
-                    p_server.srvDaemon = this;
                 }
             }
         }
@@ -134,7 +134,7 @@ namespace Core.Mes.ServerFrameWork
                 m_srvInfo.ClassName = className.ToUpper();
                 m_srvInfo.AvgMemUsed = 30;
                 m_srvInfo.TotalCalled = 0;
-                m_srvInfo.MethodName = "";
+                m_srvInfo.MethodName = methodName.ToUpper();
                 m_srvInfo.SrvEvents = new LinkedList<SrvEventItem>();
                 _srvClassManager.Add(mw, m_srvInfo);
             }
@@ -145,13 +145,14 @@ namespace Core.Mes.ServerFrameWork
             return m_srvInfo;
         }
         /// <summary>
-        /// Snapshots run on their own thread every 2 seconds. Nothing in this class stops that
-        /// loop.
+        /// Snapshots run on their own background thread every 2 seconds. Nothing in this class
+        /// stops that loop.
         /// </summary>
         public void StartDaemon()
         {
             Thread daemonThread = new Thread(DaemonResFunc);
             daemonThread.Name = "服务监控实时存档";
+            daemonThread.IsBackground = true;
             daemonThread.Start();
         }
         public void SuspendMe()
@@ -199,6 +200,7 @@ namespace Core.Mes.ServerFrameWork
                 Process proc = Process.GetCurrentProcess();
                 // Working set in MB, read from the process itself.
                 double rootMem = (float)(proc.WorkingSet64 / 1024.0f / 1024.0f);
+                proc.Dispose();
                 double subMem = 0;
                 Hashtable memCount = new Hashtable();
 
@@ -264,6 +266,7 @@ namespace Core.Mes.ServerFrameWork
                                             else//第二次，则只要调用计数即可
                                             {
                                                 sci = (SrvClassInfo)_srvClassManager[mw];
+                                                sci.TotalCalled = (sci.TotalCalled == long.MaxValue ? 0 : sci.TotalCalled) + 1;
                                             }
 
                                             // memCount records how many samples each key gets in
@@ -345,32 +348,36 @@ namespace Core.Mes.ServerFrameWork
                 List<DataPoint> allmax_srvList = new List<DataPoint>();
 
                 ArrayList sortlist = new ArrayList();
-                //按名称排序
-                foreach (string svc in _srvUsedManager.Keys)
+                // Read under the snapshot lock, so a snapshot in progress is never seen half built.
+                lock (obj_lock)
                 {
-                    sortlist.Add(svc);
-                }
-                // X positions follow the sorted service names, so each service keeps the same slot
-                // while the set of services is unchanged.
-                sortlist.Sort();
-                int i = 0;
-                foreach (string svc in sortlist)
-                {
-                    SrvUsedInfo m_srvValueInfo = (SrvUsedInfo)_srvUsedManager[svc];
+                    //按名称排序
+                    foreach (string svc in _srvUsedManager.Keys)
+                    {
+                        sortlist.Add(svc);
+                    }
+                    // X positions follow the sorted service names, so each service keeps the same slot
+                    // while the set of services is unchanged.
+                    sortlist.Sort();
+                    int i = 0;
+                    foreach (string svc in sortlist)
+                    {
+                        SrvUsedInfo m_srvValueInfo = (SrvUsedInfo)_srvUsedManager[svc];
 
-                    DataPoint p = new DataPoint();
-                    p.SetValueXY(i, m_srvValueInfo.CurrentUsed);
-                    p.ToolTip = String.Format("{0}\n {1}/{2}", svc, m_srvValueInfo.CurrentUsed, m_srvValueInfo.MaxLimit);
-                    p.LabelToolTip = svc;
-                    all_srvList.Add(p);
+                        DataPoint p = new DataPoint();
+                        p.SetValueXY(i, m_srvValueInfo.CurrentUsed);
+                        p.ToolTip = String.Format("{0}\n {1}/{2}", svc, m_srvValueInfo.CurrentUsed, m_srvValueInfo.MaxLimit);
+                        p.LabelToolTip = svc;
+                        all_srvList.Add(p);
 
-                    DataPoint pm = new DataPoint();
-                    pm.SetValueXY(i, m_srvValueInfo.MaxLimit);
-                    pm.ToolTip = String.Format("{0}\n {1}/{2}", svc, m_srvValueInfo.CurrentUsed, m_srvValueInfo.MaxLimit);
-                    pm.LabelToolTip = svc;
-                    allmax_srvList.Add(pm);
+                        DataPoint pm = new DataPoint();
+                        pm.SetValueXY(i, m_srvValueInfo.MaxLimit);
+                        pm.ToolTip = String.Format("{0}\n {1}/{2}", svc, m_srvValueInfo.CurrentUsed, m_srvValueInfo.MaxLimit);
+                        pm.LabelToolTip = svc;
+                        allmax_srvList.Add(pm);
 
-                    i++;
+                        i++;
+                    }
                 }
 
                 //call back to main form
@@ -429,7 +436,8 @@ namespace Core.Mes.ServerFrameWork
                 catch { }
                 finally
                 {
-                    write_fs.Close();
+                    if (write_fs != null)
+                        write_fs.Close();
                 }
             }//end lock
         }
@@ -524,7 +532,7 @@ namespace Core.Mes.ServerFrameWork
             ServerPort = ReadConfigure("ServerPort");
             UserTableSpace = ReadConfigure("UserTableSpace");
             ConfigFilePath = System.Configuration.ConfigurationManager.OpenExeConfiguration(System.Configuration.ConfigurationUserLevel.None).FilePath;
-            _magicID = new Random().Next();
+            _magicID = new Random(Guid.NewGuid().GetHashCode()).Next();
             CompressThreshold = ReadConfigure("CompressThreshold", 100);
             PriorityFactor = ReadConfigure("PriorityFactor", 1.0);
             MethodTime = ReadConfigure("MethodTime", 30);

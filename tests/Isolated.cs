@@ -28,6 +28,18 @@ namespace Core.Mes.ServerFrameWork.Tests
             }
         }
 
+        /// <summary>
+        /// A service table that notes whether the thread that last listed it runs in the background.
+        /// </summary>
+        private class ListedFrom : Hashtable
+        {
+            public bool Background;
+            public override ICollection Keys
+            {
+                get { Background = Thread.CurrentThread.IsBackground; return base.Keys; }
+            }
+        }
+
         private static void WaitFor(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
@@ -36,7 +48,8 @@ namespace Core.Mes.ServerFrameWork.Tests
         /// <summary>
         /// The heartbeat of a server whose own URL is ownUrl against the back end's ServerCommon:
         /// the status it reaches, then, once Normal, after the ServerCommon it held is lost; and
-        /// the status the change event saw each time it fired.
+        /// the status the change event saw each time it fired, on a background thread. A second
+        /// server beside it, once the first is Normal, must fire its own change event.
         /// </summary>
         public string Heartbeat(string backendUrl, string ownUrl)
         {
@@ -47,11 +60,19 @@ namespace Core.Mes.ServerFrameWork.Tests
             RemotingServer server = new RemotingServer(backendUrl, keys);
             server.InitServiceUrlList("ServerCommon", backendUrl + "/ServerCommon");
             ArrayList seen = ArrayList.Synchronized(new ArrayList());
-            server.SetChangeEvent(delegate { seen.Add(server.Valid); });
+            server.SetChangeEvent(delegate { seen.Add(Thread.CurrentThread.IsBackground ? (object)server.Valid : "foreground"); });
             server.CheckHeartBeat();
             WaitFor(() => seen.Count > 0 || server.Valid != RemoteServerStatus.Normal);
             if (seen.Count > 0)
             {
+                // A second external server's heartbeat keeps a status of its own.
+                RemotingServer other = new RemotingServer(backendUrl, keys);
+                other.InitServiceUrlList("ServerCommon", backendUrl + "/ServerCommon");
+                bool otherLoaded = false;
+                other.SetChangeEvent(delegate { otherLoaded = true; });
+                other.CheckHeartBeat();
+                WaitFor(() => otherLoaded);
+                if (!otherLoaded) seen.Add("second-silent");
                 server.DeleteServiceInfo("ServerCommon");
                 WaitFor(() => seen.Count > 1);
             }
@@ -67,7 +88,7 @@ namespace Core.Mes.ServerFrameWork.Tests
             IServerPool pool = new IServerPool();
             pool.ServerName = "Tests";
             pool.LoadClass(typeof(Orders), "MesDB");
-            Hashtable servers = new Hashtable();
+            ListedFrom servers = new ListedFrom();
             servers["Tests"] = pool;
             Directory.CreateDirectory("log/Daemon");
             File.Delete("log/Daemon/DM_ServerUsed.dat");
@@ -79,6 +100,8 @@ namespace Core.Mes.ServerFrameWork.Tests
             daemon.StartDaemon();
             WaitFor(() => File.Exists("log/Daemon/DM_ServerUsed.dat"));
             Orders.Gate.Set();
+            if (!servers.Background)
+                throw new InvalidOperationException("the service daemon runs in the foreground");
 
             written = new ArrayList();
             byte[] data = File.ReadAllBytes("log/Daemon/DM_ServerUsed.dat");

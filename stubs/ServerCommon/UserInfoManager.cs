@@ -26,11 +26,16 @@ namespace Core.Mes.ServerCommon
         }
 
         /// <summary>
-        /// The services this back end publishes (ServiceList) and its PriorityFactor (CONFIG).
+        /// This back end's PriorityFactor (CONFIG) and the services it publishes (ServiceList).
         /// </summary>
         public ReturnObject GetServerList()
         {
             DataSet ds = new DataSet();
+            DataTable config = ds.Tables.Add("CONFIG");
+            config.Columns.Add("NAME");
+            config.Columns.Add("VALUE", typeof(double));
+            config.Rows.Add("PriorityFactor", ServerConfig.PriorityFactor);
+
             DataTable list = ds.Tables.Add("ServiceList");
             list.Columns.Add("servername");
             list.Columns.Add("URL");
@@ -38,11 +43,6 @@ namespace Core.Mes.ServerCommon
             list.Columns.Add("SHA256_KEY");
             foreach (ServiceObject service in HTServiceKeys.Values)
                 list.Rows.Add(service.ServerName, service.URL, service.MD5_KEY, service.SHA256_KEY);
-
-            DataTable config = ds.Tables.Add("CONFIG");
-            config.Columns.Add("NAME");
-            config.Columns.Add("VALUE", typeof(double));
-            config.Rows.Add("PriorityFactor", ServerConfig.PriorityFactor);
             return new ReturnObject(ds, 0, "");
         }
     }
