@@ -76,7 +76,7 @@ namespace Core.Mes.ServerFrameWork
                     DictionaryEntry myEntry = (DictionaryEntry)enumerator.Current;
 
                     DisposeClass((Hashtable)myEntry.Value, 0);
-                    DisposeClass((Hashtable)myEntry.Value, 1);
+                    DisposeClass((Hashtable)myEntry.Value, (int)ItemDetail.USED_INSTANCE);
                 }
                 catch { }
             }
@@ -91,14 +91,13 @@ namespace Core.Mes.ServerFrameWork
         {
             try
             {
-                ArrayList BusyObjectHT = ht[index] as ArrayList;
-                int count = BusyObjectHT.Count;
-                for (int i = 0; i < BusyObjectHT.Count; i++)
+                ArrayList componentList = ht[index] as ArrayList;
+                for (int i = 0; i < componentList.Count; i++)
                 {
                     try
                     {
                         // 立即释放
-                        ((IComponent)BusyObjectHT[i]).Dispose();
+                        ((IComponent)componentList[i]).Dispose();
                     }
                     catch
                     {
@@ -176,11 +175,11 @@ namespace Core.Mes.ServerFrameWork
                     clsType.Add(0, nonBusy);
                 }
 
-                ArrayList busy = clsType[1] as ArrayList;
+                ArrayList busy = clsType[(int)ItemDetail.USED_INSTANCE] as ArrayList;
                 if (busy == null)
                 {
                     busy = new ArrayList();
-                    clsType.Add(1, busy);
+                    clsType.Add((int)ItemDetail.USED_INSTANCE, busy);
                 }
 
                 nonBusy.Add(component); //添加一个对象
@@ -198,7 +197,7 @@ namespace Core.Mes.ServerFrameWork
                     nonBusy.Add(componentn); //添加一个对象
                 }
 
-                clsType.Add(2, maxValue);
+                clsType.Add((int)ItemDetail.MAX_INSTANCE, maxValue);
                 clsType.Add(3, minValue);
                 clsType.Add(4, dataBaseName);
 
@@ -225,16 +224,16 @@ namespace Core.Mes.ServerFrameWork
             Result _result = searchObject(className, methodName);
 
 
-            if (_result.busy.Equals("Error"))
+            if (_result.status.Equals("Error"))
             {
                 return new ReturnObject(null, 10003, "未找到请求的服务！[1]");
             }
 
             // 如果所请求的类库没有脱机同时任然同时请求同一对象数量,或队列超过最大值时
-            if (_result.busy.Equals("Wait"))
+            if (_result.status.Equals("Wait"))
             {
                 int j = 1;
-                while (_result.busy.Equals("Wait"))
+                while (_result.status.Equals("Wait"))
                 {
                     if (j++ > 30)
                     {
@@ -246,17 +245,17 @@ namespace Core.Mes.ServerFrameWork
                 }
             }
 
-            Type onlineType = _result.obj.GetType();
+            Type componentType = _result.obj.GetType();
             IComponent obj = (IComponent)_result.obj;
             obj.CallingMethodStartTime = DateTime.Now;
-            obj.CallingClass = onlineType.FullName;
+            obj.CallingClass = componentType.FullName;
             obj.CallingMethod = methodName;
             obj.OwnObjects = _objs ?? _objects;
 
-            MethodInfo nonGeneric = null;
+            MethodInfo method = null;
             try
             {
-                nonGeneric = onlineType.GetMethod(methodName);
+                method = componentType.GetMethod(methodName);
             }
             catch
             {
@@ -267,7 +266,7 @@ namespace Core.Mes.ServerFrameWork
 
             object res;
 
-            if (nonGeneric == null)
+            if (method == null)
             {
                 res = new ReturnObject(null, 10002, string.Format("调用的方法不存在，请检查方法名是否正确！\nServerName=[{0}]\nMethod=[{1}]", className, methodName));
             }
@@ -275,11 +274,11 @@ namespace Core.Mes.ServerFrameWork
             {
                 try
                 {
-                    res = nonGeneric.Invoke(_result.obj, args);
+                    res = method.Invoke(obj, args);
                 }
                 catch (Exception e)
                 {
-                    if (((IComponent)_result.obj).DBManager == null)
+                    if (obj.DBManager == null)
                     {
                         res = new ReturnObject(null, 20000, "数据库链接不存在！ 请检查服务器链接配置[DBManager]");
                     }
@@ -292,7 +291,7 @@ namespace Core.Mes.ServerFrameWork
 
             // 把调用结果返回给客户端
             // 对象安全的返还给对象池
-            realeasObject(className, _result.obj as IComponent);
+            realeasObject(className, obj);
 
 
             // 如果没有按照返回类型返回结果则返回错误！
@@ -318,10 +317,10 @@ namespace Core.Mes.ServerFrameWork
                 return null;
             //方法执行前内存预警
             string serverName = this.ServerName.Trim().ToUpper();
-            string _classNmae = string.IsNullOrEmpty(className.Trim()) ? "" : "." + className.Trim().ToUpper();
+            string _className = string.IsNullOrEmpty(className.Trim()) ? "" : "." + className.Trim().ToUpper();
             string _methodName = string.IsNullOrEmpty(methodName.Trim()) ? "" : "." + methodName.Trim().ToUpper();
 
-            string key = serverName + _classNmae + _methodName;
+            string key = serverName + _className + _methodName;
             double avgUsed = 30; //默认30MB
 
             if (srvDaemon.SrvClassManager.ContainsKey(key))
@@ -351,7 +350,7 @@ namespace Core.Mes.ServerFrameWork
         }
         private Result searchObject(string className, string methodName)
         {
-            string err = "Success";
+            string status = "Success";
             string msg = "";
 
             // 所有对象都放在这个对象中
@@ -359,9 +358,9 @@ namespace Core.Mes.ServerFrameWork
 
             if (clsType == null)
             {
-                err = "Error";
+                status = "Error";
                 msg = "no the class";
-                return new Result(err, msg, null);
+                return new Result(status, msg, null);
             }
 
             lock (clsType)
@@ -370,13 +369,13 @@ namespace Core.Mes.ServerFrameWork
                 ArrayList nonBusy = clsType[0] as ArrayList;
 
                 // 获取相关对象所有已请求的对象列表
-                ArrayList busy = clsType[1] as ArrayList;
+                ArrayList busy = clsType[(int)ItemDetail.USED_INSTANCE] as ArrayList;
 
                 // 如果是新建的情况下，没有队列直接建立队列
                 if (busy == null)
                 {
                     busy = new ArrayList();
-                    clsType.Add(1, busy);
+                    clsType.Add((int)ItemDetail.USED_INSTANCE, busy);
                 }
 
                 // 如果从空闲队列中找到可以用的对象则返回
@@ -386,11 +385,11 @@ namespace Core.Mes.ServerFrameWork
                     busy.Add(component);
                     nonBusy.RemoveAt(0);
 
-                    return new Result(err, msg, component); // 返回数据 
+                    return new Result(status, msg, component); // 返回数据 
                 }
 
                 //方法执行前内存预警，已请求的对象达到最大限制时不再新建
-                IComponent obj = busy.Count < Convert.ToInt16(clsType[2]) ? RequestServerResource(className, methodName) : null;
+                IComponent obj = busy.Count < Convert.ToInt16(clsType[(int)ItemDetail.MAX_INSTANCE]) ? RequestServerResource(className, methodName) : null;
                 if (obj != null)
                 {
                     obj.DBManagerList = this.DBManagerList;
@@ -405,14 +404,14 @@ namespace Core.Mes.ServerFrameWork
 
 
                 // 如果已经请求的对象所处的队列已经超过了最大的限制则返回等待状态
-                if (busy.Count == Convert.ToInt16(clsType[2]))
+                if (busy.Count == Convert.ToInt16(clsType[(int)ItemDetail.MAX_INSTANCE]))
                 {
-                    err = "Wait";
-                    return new Result(err, msg, null);
+                    status = "Wait";
+                    return new Result(status, msg, null);
                 }
 
                 // 如果队列中的数量没有超过最大的限制,则加载一个新的对像处理
-                if (busy.Count < Convert.ToInt16(clsType[2]))
+                if (busy.Count < Convert.ToInt16(clsType[(int)ItemDetail.MAX_INSTANCE]))
                 {
                     Assembly assembly = Assembly.Load(this.AssemblyName);
                     Type type = assembly.GetType(className);
@@ -423,7 +422,7 @@ namespace Core.Mes.ServerFrameWork
                     obj.ServerConfig = ServerConfig;
                     obj.OwnObjects = _objects;
                     busy.Add(obj);
-                    return new Result(err, msg, obj);
+                    return new Result(status, msg, obj);
                 }
                 return new Result("", "", null);
             }
@@ -447,7 +446,7 @@ namespace Core.Mes.ServerFrameWork
                 // 获取所有连接中类型空闲队列
                 ArrayList noBusyList = instance[0] as ArrayList;
                 // 获取所有连接中类型请求队列
-                ArrayList busyList = instance[1] as ArrayList;
+                ArrayList busyList = instance[(int)ItemDetail.USED_INSTANCE] as ArrayList;
 
                 // 如果空闲对象数量已经超过所指定的最小保留数时直接释放掉
                 if (noBusyList.Count > Convert.ToInt16(instance[3]))
@@ -515,17 +514,17 @@ namespace Core.Mes.ServerFrameWork
 
         public struct Result
         {
-            public string busy; //Result;
-            public string err; //Error
+            public string status; //Success, Wait or Error
+            public string message;
             public object obj; //当前对象
             public Result(
-                string busy,
-                string err,
+                string status,
+                string message,
                 object obj
                 )
             {
-                this.busy = busy;
-                this.err = err;
+                this.status = status;
+                this.message = message;
                 this.obj = obj;
             }
         }
