@@ -4,7 +4,6 @@ using QuanoLix;
 using log4net;
 using System.Dynamic;
 
-using Core.Mes;
 namespace Core.Mes.ServerFrameWork
 {
     /// <summary>

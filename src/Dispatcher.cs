@@ -12,8 +12,6 @@ using System.Text;
 using Core.Mes.Common;
 using System.Diagnostics;
 
-using Core.Mes.ServerFrameWork;
-
 namespace Core.Mes.ServerFrameWork
 {
     [Serializable]
@@ -328,21 +326,21 @@ namespace Core.Mes.ServerFrameWork
             ReturnObjectEx svrObject = new ReturnObjectEx();
 
             //再往下正式处理
-            MethodInfo nonGeneric = null;
+            MethodInfo method = null;
             try
             {
                 if (Pool.HtComponent.Contains(className))
                 {
                     try
                     {
-                        Type s = Pool.GetType();
-                        nonGeneric = s.GetMethod("HandleMethodEx");
+                        Type poolType = Pool.GetType();
+                        method = poolType.GetMethod("HandleMethodEx");
                         DateTime inTime = DateTime.Now;
                         if (_servConf.Debug == "true")
                         {
                             DebugLog(new object[] { className, methodName }, args);
                         }
-                        ReturnObject rtnObj = (ReturnObject)nonGeneric.Invoke(Pool, new object[] { className, methodName, args, _objects });
+                        ReturnObject rtnObj = (ReturnObject)method.Invoke(Pool, new object[] { className, methodName, args, _objects });
                         svrObject.ReDirectURL = "";
                         svrObject.ErrCode = rtnObj.ErrCode;
                         svrObject.ErrMessage = rtnObj.ErrMessage;
