@@ -63,8 +63,8 @@ namespace Core.Mes.ServerFrameWork
         /// Called with the per-service current-use series and the per-service limit series, which
         /// share X positions.
         /// </summary>
-        public delegate void ShowSrvDataEvent(List<System.Windows.Forms.DataVisualization.Charting.DataPoint> ps1,
-            List<System.Windows.Forms.DataVisualization.Charting.DataPoint> ps2);
+        public delegate void ShowSrvDataEvent(List<DataPoint> ps1,
+            List<DataPoint> ps2);
 
         //事件同步化
         ManualResetEvent _RunningEvent = new ManualResetEvent(false);
@@ -122,12 +122,12 @@ namespace Core.Mes.ServerFrameWork
         public SrvClassInfo GetSrvClsInfo(string serverName, string className, string methodName)
         {
             SrvClassInfo m_srvInfo = null;
-            string m = serverName.Trim().ToUpper();
-            string mc = string.IsNullOrEmpty(className.Trim().ToUpper()) ? "" : ("." + className.Trim().ToUpper());
-            string mcm = string.IsNullOrEmpty(methodName.Trim().ToUpper()) ? "" : ("." + methodName.Trim().ToUpper());
-            string mw = m + mc + mcm;
+            string serverPart = serverName.Trim().ToUpper();
+            string classPart = string.IsNullOrEmpty(className.Trim().ToUpper()) ? "" : ("." + className.Trim().ToUpper());
+            string methodPart = string.IsNullOrEmpty(methodName.Trim().ToUpper()) ? "" : ("." + methodName.Trim().ToUpper());
+            string key = serverPart + classPart + methodPart;
 
-            if (!_srvClassManager.ContainsKey(mw))//第一次调用
+            if (!_srvClassManager.ContainsKey(key))//第一次调用
             {
                 m_srvInfo = new SrvClassInfo();
                 m_srvInfo.ServerName = serverName.ToUpper();
@@ -136,11 +136,11 @@ namespace Core.Mes.ServerFrameWork
                 m_srvInfo.TotalCalled = 0;
                 m_srvInfo.MethodName = methodName.ToUpper();
                 m_srvInfo.SrvEvents = new LinkedList<SrvEventItem>();
-                _srvClassManager.Add(mw, m_srvInfo);
+                _srvClassManager.Add(key, m_srvInfo);
             }
             else//第二次，则只要调用计数即可
             {
-                m_srvInfo = (SrvClassInfo)_srvClassManager[mw];
+                m_srvInfo = (SrvClassInfo)_srvClassManager[key];
             }
             return m_srvInfo;
         }
@@ -250,9 +250,9 @@ namespace Core.Mes.ServerFrameWork
                                             m_srvUinfo.CallingMethod.Add(ccomp.CallingMethod.ToUpper());
                                             //cache resource status
                                             //统计方法执行次数
-                                            string mw = btkey + "." + ccomp.CallingMethod.ToUpper();
+                                            string key = btkey + "." + ccomp.CallingMethod.ToUpper();
                                             SrvClassInfo sci = null;
-                                            if (!_srvClassManager.ContainsKey(mw))//第一次调用
+                                            if (!_srvClassManager.ContainsKey(key))//第一次调用
                                             {
                                                 sci = new SrvClassInfo();
                                                 sci.ServerName = svcName.ToUpper();
@@ -261,25 +261,25 @@ namespace Core.Mes.ServerFrameWork
                                                 sci.TotalCalled = sci.TotalCalled == long.MaxValue ? 0 : sci.TotalCalled;    //防止总数超出整长类型的最大值
                                                 sci.TotalCalled++;
                                                 sci.AvgMemUsed = 30;
-                                                _srvClassManager.Add(mw, sci);
+                                                _srvClassManager.Add(key, sci);
                                             }
                                             else//第二次，则只要调用计数即可
                                             {
-                                                sci = (SrvClassInfo)_srvClassManager[mw];
+                                                sci = (SrvClassInfo)_srvClassManager[key];
                                                 sci.TotalCalled = (sci.TotalCalled == long.MaxValue ? 0 : sci.TotalCalled) + 1;
                                             }
 
                                             // memCount records how many samples each key gets in
                                             // this snapshot, one per in-use instance. subMem adds
                                             // the weight once per instance.
-                                            if (!memCount.ContainsKey(mw))
+                                            if (!memCount.ContainsKey(key))
                                             {
-                                                memCount.Add(mw, 1);
+                                                memCount.Add(key, 1);
                                                 subMem += sci.AvgMemUsed;
                                             }
                                             else
                                             {
-                                                memCount[mw] = (int)memCount[mw] + 1;
+                                                memCount[key] = (int)memCount[key] + 1;
                                                 subMem += sci.AvgMemUsed;
                                             }
                                         }
@@ -311,18 +311,18 @@ namespace Core.Mes.ServerFrameWork
                     memCount.Add("MAIN", 1);
                     subMem += mainSci.AvgMemUsed;
                 }
-                foreach (string mw in memCount.Keys)
+                foreach (string key in memCount.Keys)
                 {
                     // Lock order is obj_lock, then the row. The same row lock is taken on
                     // SrvClassInfo objects elsewhere.
-                    lock (_srvClassManager[mw])
+                    lock (_srvClassManager[key])
                     {
-                        for (int mk = 0; mk < (int)memCount[mw]; mk++)
+                        for (int mk = 0; mk < (int)memCount[key]; mk++)
                         {
                             //calculate avg memory used
-                            long avgmem = (long)(((SrvClassInfo)_srvClassManager[mw]).AvgMemUsed * 1.0 / subMem * rootMem);
-                            LinkedList<SrvEventItem> p_linkedList = ((SrvClassInfo)_srvClassManager[mw]).SrvEvents;
-                            ((SrvClassInfo)_srvClassManager[mw]).AvgMemUsed = (((SrvClassInfo)_srvClassManager[mw]).AvgMemUsed * p_linkedList.Count + avgmem) / (p_linkedList.Count + 1);
+                            long avgmem = (long)(((SrvClassInfo)_srvClassManager[key]).AvgMemUsed * 1.0 / subMem * rootMem);
+                            LinkedList<SrvEventItem> p_linkedList = ((SrvClassInfo)_srvClassManager[key]).SrvEvents;
+                            ((SrvClassInfo)_srvClassManager[key]).AvgMemUsed = (((SrvClassInfo)_srvClassManager[key]).AvgMemUsed * p_linkedList.Count + avgmem) / (p_linkedList.Count + 1);
                             SrvEventItem sv;
                             sv.dt = PrevSnapTime;
                             sv._memUsed = avgmem;
@@ -344,7 +344,7 @@ namespace Core.Mes.ServerFrameWork
             {
                 _RunningEvent.WaitOne();
                 //like dot chart
-                List<System.Windows.Forms.DataVisualization.Charting.DataPoint> all_srvList = new List<System.Windows.Forms.DataVisualization.Charting.DataPoint>();
+                List<DataPoint> all_srvList = new List<DataPoint>();
                 List<DataPoint> allmax_srvList = new List<DataPoint>();
 
                 ArrayList sortlist = new ArrayList();
