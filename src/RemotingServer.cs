@@ -530,7 +530,7 @@ namespace Core.Mes.ServerFrameWork
         /// <returns></returns>
         public object UnBoxing(ReturnObjectEx rtnObj, out SimpleReturnObject outInfo)
         {
-            ReturnObject retObj = new Core.Mes.IBaseInterface.ReturnObject();
+            ReturnObject retObj = new ReturnObject();
             retObj.ErrCode = rtnObj.ErrCode;
             retObj.ErrMessage = rtnObj.ErrMessage;
             retObj.RealDataSet = rtnObj.RealDataSet;
@@ -570,7 +570,7 @@ namespace Core.Mes.ServerFrameWork
                                 return null;
                             }
 
-                            byte[] retObject = Utility.Decompress((byte[])recDatas);
+                            byte[] retObject = Utility.Decompress(recDatas);
                             if (retObject.GetLength(0) != unCompress_size)
                             {
                                 outInfo.ErrCode = 1;

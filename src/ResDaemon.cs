@@ -40,11 +40,9 @@ namespace Core.Mes.ServerFrameWork
             }
             else
             {
-                TimeSpan tsc = new TimeSpan(curTime.Ticks);
-                TimeSpan tsp = new TimeSpan(prevTime.Ticks);
                 double elapsedTime;
 
-                elapsedTime = tsc.Subtract(tsp).Duration().TotalMilliseconds;
+                elapsedTime = (curTime - prevTime).Duration().TotalMilliseconds;
 
                 double rr;
                 TimeSpan now = p.TotalProcessorTime;
@@ -184,7 +182,7 @@ namespace Core.Mes.ServerFrameWork
                     }
 
                 }
-                catch (Exception ex)
+                catch
                 {
 
                 }
